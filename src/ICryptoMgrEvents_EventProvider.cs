@@ -1,0 +1,103 @@
+using System;
+using System.Collections;
+using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
+
+namespace CryptoManagerLib
+{
+    internal sealed partial class ICryptoMgrEvents_EventProvider : ICryptoMgrEvents_Event, IDisposable
+    {
+        private IConnectionPointContainer m_ConnectionPointContainer;
+        private ArrayList m_aEventSinkHelpers;
+        private IConnectionPoint m_ConnectionPoint;
+        private void Init()
+        {
+            IConnectionPoint __unboxed_cp = null;
+            // This identifies the event interface whose connection point is looked up.
+            Guid riid = new Guid(new byte[] {
+                205, 17, 201, 73, 
+                183, 22, 160, 65, 
+                133, 110, 13, 186, 
+                239, 40, 225, 43 });
+            m_ConnectionPointContainer.FindConnectionPoint(ref riid, out __unboxed_cp);
+            m_ConnectionPoint = (IConnectionPoint)__unboxed_cp;
+            m_aEventSinkHelpers = new ArrayList();
+        }
+
+        public event ICryptoMgrEvents_KeyChangedEventHandler KeyChanged
+        {
+            add
+            {
+                System.Threading.Monitor.Enter(this);
+                try
+                {
+                    if (m_ConnectionPoint == null)
+                    {
+                        Init();
+                    }
+                    ICryptoMgrEvents_SinkHelper __sinkHelper = new ICryptoMgrEvents_SinkHelper();
+                    int dwCookie = 0;
+                    // If Advise throws, the helper is never added to the list.
+                    m_ConnectionPoint.Advise(__sinkHelper, out dwCookie);
+                    // The cookie is kept so Unadvise can detach this exact sink.
+                    __sinkHelper.m_dwCookie = dwCookie;
+                    __sinkHelper.m_KeyChangedDelegate = value;
+                    m_aEventSinkHelpers.Add(__sinkHelper);
+                }
+                finally
+                {
+                    System.Threading.Monitor.Exit(this);
+                }
+            }
+            remove
+            {
+                System.Threading.Monitor.Enter(this);
+                try
+                {
+                    // The list is null before the first add and after the last remove, so removing
+                    // then does nothing.
+                    if (m_aEventSinkHelpers != null)
+                    {
+                        int count = m_aEventSinkHelpers.Count;
+                        for (int cnt = 0; cnt < count; cnt++)
+                        {
+                            ICryptoMgrEvents_SinkHelper sinkHelper = (ICryptoMgrEvents_SinkHelper)m_aEventSinkHelpers[cnt];
+                            if (sinkHelper.m_KeyChangedDelegate != null && sinkHelper.m_KeyChangedDelegate.Equals(value))
+                            {
+                                m_aEventSinkHelpers.RemoveAt(cnt);
+                                m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
+                                // count is read before RemoveAt, so 1 here means the last
+                                // subscriber just left. The connection point is released and both
+                                // fields are cleared, so the next add runs Init again.
+                                if (count == 1)
+                                {
+                                    Marshal.ReleaseComObject(m_ConnectionPoint);
+                                    m_ConnectionPoint = null;
+                                    m_aEventSinkHelpers = null;
+                                }
+                                // Stop after the first match because the list has changed and
+                                // count is now stale. A delegate added twice needs two removes.
+                                break;
+                            }
+                        }
+                    }
+                }
+                finally
+                {
+                    System.Threading.Monitor.Exit(this);
+                }
+            }
+        }
+
+        public ICryptoMgrEvents_EventProvider(object ConnectionPointContainerObj)
+        {
+            m_ConnectionPointContainer = (IConnectionPointContainer)ConnectionPointContainerObj;
+        }
+
+        public void Dispose()
+        {
+            Finalize();
+            GC.SuppressFinalize(this);
+        }
+    }
+}
