@@ -94,6 +94,30 @@ namespace CryptoManagerLib
             m_ConnectionPointContainer = (IConnectionPointContainer)ConnectionPointContainerObj;
         }
 
+        // Called by Dispose: unadvises every sink still advised and releases the connection point,
+        // as remove does for the last subscriber.
+        public void Finalize()
+        {
+            System.Threading.Monitor.Enter(this);
+            try
+            {
+                if (m_ConnectionPoint != null)
+                {
+                    foreach (ICryptoMgrEvents_SinkHelper sinkHelper in m_aEventSinkHelpers)
+                    {
+                        m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
+                    }
+                    Marshal.ReleaseComObject(m_ConnectionPoint);
+                    m_ConnectionPoint = null;
+                    m_aEventSinkHelpers = null;
+                }
+            }
+            finally
+            {
+                System.Threading.Monitor.Exit(this);
+            }
+        }
+
         public void Dispose()
         {
             Finalize();

@@ -25,6 +25,17 @@ namespace CryptoManagerLib {
     public delegate void ICryptoMgrEvents_KeyChangedEventHandler([System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] string uuid);
     
     /// <summary>
+    /// The managed events of ICryptoMgrEvents. The runtime hands a COM object cast to this
+    /// interface to the event provider that ComEventInterface names.
+    /// </summary>
+    [System.Runtime.InteropServices.ComEventInterfaceAttribute(typeof(CryptoManagerLib.ICryptoMgrEvents), typeof(CryptoManagerLib.ICryptoMgrEvents_EventProvider))]
+    [System.Runtime.InteropServices.ComVisible(false)]
+    public interface ICryptoMgrEvents_Event {
+        
+        event CryptoManagerLib.ICryptoMgrEvents_KeyChangedEventHandler KeyChanged;
+    }
+    
+    /// <summary>
     /// Dual interface: the attributes allow calls both through IDispatch by DispId and through the
     /// vtable in declared order. Methods must therefore stay in this order and keep their DispIds,
     /// or vtable calls land on the wrong method.
@@ -85,6 +96,24 @@ namespace CryptoManagerLib {
         [System.Runtime.InteropServices.DispIdAttribute(3)]
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)]
         string GenerateKeyEx([System.Runtime.InteropServices.InAttribute()] uint StorageType, [System.Runtime.InteropServices.InAttribute()] uint BitLength, [System.Runtime.InteropServices.InAttribute()] ushort EncScheme, [System.Runtime.InteropServices.InAttribute()] ushort SigScheme, [System.Runtime.InteropServices.InAttribute()] ushort Usage, [System.Runtime.InteropServices.InAttribute()] bool IsMigratable, [System.Runtime.InteropServices.InAttribute()] bool IsProtected, [System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] string Password, [System.Runtime.InteropServices.InAttribute()] [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] string uuid);
+    }
+    
+    /// <summary>
+    /// Coclass interface: `new SessionCryptoManager()` creates SessionCryptoManagerClass by its CLSID.
+    /// </summary>
+    [System.Runtime.InteropServices.ComImportAttribute()]
+    [System.Runtime.InteropServices.GuidAttribute("70501E08-3CB5-428E-AC46-663AA2C829B8")]
+    [System.Runtime.InteropServices.CoClassAttribute(typeof(CryptoManagerLib.SessionCryptoManagerClass))]
+    public interface SessionCryptoManager : CryptoManagerLib.ISessionCryptoManager {
+    }
+    
+    /// <summary>
+    /// Coclass interface: `new WSKS()` creates WSKSClass by its CLSID.
+    /// </summary>
+    [System.Runtime.InteropServices.ComImportAttribute()]
+    [System.Runtime.InteropServices.GuidAttribute("AB42711B-B955-486D-AFFA-C06CADA03E79")]
+    [System.Runtime.InteropServices.CoClassAttribute(typeof(CryptoManagerLib.WSKSClass))]
+    public interface WSKS : CryptoManagerLib.IWSKS {
     }
     
     /// <summary>
