@@ -60,7 +60,7 @@ namespace CryptoManagerLib.Stubs
         {
             CheckOpen(hdl);
             Key key;
-            if (!keys.TryGetValue(kst + "/" + tkuuid, out key))
+            if (!keys.TryGetValue(KeyId(kst, tkuuid), out key))
             {
                 throw new COMException("No key " + tkuuid + " in " + kst, E_INVALIDARG);
             }
@@ -88,7 +88,7 @@ namespace CryptoManagerLib.Stubs
             if (!workstationKeys.TryGetValue(KeyType, out keyuuid))
             {
                 keyuuid = Guid.NewGuid().ToString();
-                keys[KEY_STORAGE_TYPE.KST_SYSTEM + "/" + keyuuid] = new Key { Rsa = new RSACryptoServiceProvider(2048) };
+                keys[KeyId(KEY_STORAGE_TYPE.KST_SYSTEM, keyuuid)] = new Key { Rsa = new RSACryptoServiceProvider(2048) };
                 workstationKeys[KeyType] = keyuuid;
             }
             return RETURN_CODE.WSKS_SUCCESS;
@@ -107,7 +107,7 @@ namespace CryptoManagerLib.Stubs
                 return RETURN_CODE.WSKS_KEY_NOT_EXIST;
             }
             // The public key blob stands in for the certificate, which Mono cannot make.
-            certBlob = keys[KEY_STORAGE_TYPE.KST_SYSTEM + "/" + keyuuid].Rsa.ExportCspBlob(false);
+            certBlob = keys[KeyId(KEY_STORAGE_TYPE.KST_SYSTEM, keyuuid)].Rsa.ExportCspBlob(false);
             return RETURN_CODE.WSKS_SUCCESS;
         }
 
@@ -130,7 +130,7 @@ namespace CryptoManagerLib.Stubs
             {
                 uuid = Guid.NewGuid().ToString();
             }
-            keys[(KEY_STORAGE_TYPE)StorageType + "/" + uuid] = new Key { Rsa = rsa, IsProtected = IsProtected, Password = Password };
+            keys[KeyId((KEY_STORAGE_TYPE)StorageType, uuid)] = new Key { Rsa = rsa, IsProtected = IsProtected, Password = Password };
             connectionPoint.KeyChanged(uuid);
             return uuid;
         }
@@ -175,6 +175,11 @@ namespace CryptoManagerLib.Stubs
                 eventProvider = (ICryptoMgrEvents_Event)Activator.CreateInstance(attribute.EventProvider, this);
             }
             return eventProvider;
+        }
+
+        private static string KeyId(KEY_STORAGE_TYPE kst, string uuid)
+        {
+            return kst + "/" + uuid;
         }
 
         private void CheckOpen(int hdl)

@@ -16,9 +16,9 @@ public class JobTests
     private WSKS Wsks { get { return server; } }
     private ICryptoMgrEvents_Event Events { get { return server; } }
 
-    private string GenerateUserKey(bool isProtected = false, string password = null, string uuid = "")
+    private string GenerateUserKey()
     {
-        return Wsks.GenerateKeyEx((uint)KEY_STORAGE_TYPE.KST_USER, 1024, 0, 0, 0, false, isProtected, password, uuid);
+        return Wsks.GenerateKeyEx((uint)KEY_STORAGE_TYPE.KST_USER, 1024, 0, 0, 0, false, false, null, "");
     }
 
     private byte[] BindToWorkstationKey(string text)
