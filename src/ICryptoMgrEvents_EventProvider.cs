@@ -12,15 +12,8 @@ namespace CryptoManagerLib
         private IConnectionPoint m_ConnectionPoint;
         private void Init()
         {
-            IConnectionPoint __unboxed_cp = null;
-            // This identifies the event interface whose connection point is looked up.
-            Guid riid = new Guid(new byte[] {
-                205, 17, 201, 73, 
-                183, 22, 160, 65, 
-                133, 110, 13, 186, 
-                239, 40, 225, 43 });
-            m_ConnectionPointContainer.FindConnectionPoint(ref riid, out __unboxed_cp);
-            m_ConnectionPoint = (IConnectionPoint)__unboxed_cp;
+            Guid riid = typeof(ICryptoMgrEvents).GUID;
+            m_ConnectionPointContainer.FindConnectionPoint(ref riid, out m_ConnectionPoint);
             m_aEventSinkHelpers = new ArrayList();
         }
 
