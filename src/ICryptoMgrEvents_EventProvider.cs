@@ -28,14 +28,12 @@ namespace CryptoManagerLib
                     {
                         Init();
                     }
-                    ICryptoMgrEvents_SinkHelper __sinkHelper = new ICryptoMgrEvents_SinkHelper();
-                    int dwCookie = 0;
-                    // If Advise throws, the helper is never added to the list.
-                    m_ConnectionPoint.Advise(__sinkHelper, out dwCookie);
-                    // The cookie is kept so Unadvise can detach this exact sink.
-                    __sinkHelper.m_dwCookie = dwCookie;
-                    __sinkHelper.m_KeyChangedDelegate = value;
-                    m_aEventSinkHelpers.Add(__sinkHelper);
+                    ICryptoMgrEvents_SinkHelper sinkHelper = new ICryptoMgrEvents_SinkHelper();
+                    // If Advise throws, the helper is never added to the list. The cookie is kept
+                    // so Unadvise can detach this exact sink.
+                    m_ConnectionPoint.Advise(sinkHelper, out sinkHelper.m_dwCookie);
+                    sinkHelper.m_KeyChangedDelegate = value;
+                    m_aEventSinkHelpers.Add(sinkHelper);
                 }
                 finally
                 {
